@@ -1,0 +1,61 @@
+using System;
+using System.Text;
+
+using System.IO.Pipes;
+using System.Threading;
+
+namespace RENMETO.Util
+{
+    public class KcNamedPipeClient
+    {
+        private string _pipeName;
+        private string _serverName;
+
+        public KcNamedPipeClient(string pipeName, string serverName = ".")
+        {
+            _pipeName = pipeName;
+            _serverName = serverName;
+        }
+
+        public bool SendMessage(string strmsg, out string strReply)
+        {
+            bool result = false;
+            strReply = string.Empty;
+            try
+            {
+                using (NamedPipeClientStream pipeClient = new NamedPipeClientStream(_serverName,
+                    _pipeName, PipeDirection.InOut))
+                {
+                    // Connect throws after 2000 ms with no server; the catch below turns that into
+                    // a false return with an empty reply.
+                    pipeClient.Connect(2000);
+                    // Message read mode can only be set once connected, so this must follow
+                    // Connect.
+                    pipeClient.ReadMode = PipeTransmissionMode.Message;
+
+                    byte[] _buffer = Encoding.Unicode.GetBytes(strmsg);
+
+                    pipeClient.Write(_buffer, 0, _buffer.Length);
+                    pipeClient.Flush();
+
+                    // Only one read of up to 2048 bytes is taken, so a longer reply is cut off.
+                    byte[] _readBuff = new byte[2048];
+                    int _readLength;
+                    while ((_readLength = pipeClient.Read(_readBuff, 0, 2048)) == 0)
+                        Thread.Sleep(100);
+                    if (_readLength != 0)
+                    {
+                        // The last 2 bytes (one UTF-16 unit) are dropped, e.g. 10 bytes read gives
+                        // 4 characters.
+                        strReply = new string(Encoding.Unicode.GetChars(_readBuff), 0, (_readLength - 2) / 2);
+                        result = true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+            return result;
+        }
+    }
+}

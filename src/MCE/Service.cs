@@ -1,0 +1,8 @@
+namespace RENMETO.Util.MCE
+{
+    public class Service
+    {
+        public Service()
+        { }
+    }
+}
