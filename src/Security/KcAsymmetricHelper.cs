@@ -309,6 +309,7 @@ namespace RENMETO.Util.Security
 
                 rsaProvider1 = new RSACryptoServiceProvider(cspParams);
                 rsaProvider1.FromXmlString(privateKeyXmlString);
+                rsaProvider1.PersistKeyInCsp = true;
 
                 publicKey = rsaProvider1.ExportCspBlob(false);
                 privateKeyName = cspParams.KeyContainerName;
