@@ -539,7 +539,7 @@ namespace RENMETO.Util
                 return false;
 
             string[] vs = keyValue.Split(',');
-            if (vs.Length < 3)
+            if (vs.Length < 4)
                 return false;
 
             int x;
@@ -549,10 +549,15 @@ namespace RENMETO.Util
 
             if (!int.TryParse(vs[1], out x))
                 return false;
+            v2 = x;
 
             if (!int.TryParse(vs[2], out x))
                 return false;
-            v2 = x;
+            v3 = x;
+
+            if (!int.TryParse(vs[3], out x))
+                return false;
+            v4 = x;
 
             return true;
         }
