@@ -64,7 +64,7 @@ namespace RENMETO.Util.MCE
                     System.Threading.Thread.Sleep(100);
                 }
 
-                if (timeout != -1 && sw.ElapsedMilliseconds > timeout)
+                if (timeout != -1 && sw.ElapsedMilliseconds >= timeout)
                 {
                     response = string.Empty;
                     return false;
