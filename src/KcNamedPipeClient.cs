@@ -38,11 +38,16 @@ namespace RENMETO.Util
                     pipeClient.Write(_buffer, 0, _buffer.Length);
                     pipeClient.Flush();
 
-                    // Only one read of up to 2048 bytes is taken, so a longer reply is cut off.
+                    // A reply longer than 2048 bytes is read on into a larger buffer.
                     byte[] _readBuff = new byte[2048];
                     int _readLength;
-                    while ((_readLength = pipeClient.Read(_readBuff, 0, 2048)) == 0)
+                    while ((_readLength = pipeClient.Read(_readBuff, 0, 2048)) == 0 && pipeClient.IsConnected)
                         Thread.Sleep(100);
+                    while (_readLength != 0 && !pipeClient.IsMessageComplete)
+                    {
+                        Array.Resize(ref _readBuff, _readBuff.Length + 2048);
+                        _readLength += pipeClient.Read(_readBuff, _readLength, 2048);
+                    }
                     if (_readLength != 0)
                     {
                         // The last 2 bytes (one UTF-16 unit) are dropped, e.g. 10 bytes read gives

@@ -16,11 +16,13 @@ namespace RENMETO.Util.Security
 
         public static Int32 GenerateRandomNumber()
         {
-            var provider = new RNGCryptoServiceProvider();
-            var byteArray = new byte[2];
-            provider.GetBytes(byteArray);
+            using (var provider = new RNGCryptoServiceProvider())
+            {
+                var byteArray = new byte[2];
+                provider.GetBytes(byteArray);
 
-            return byteArray[0] * byteArray[1];
+                return (byteArray[0] << 8) | byteArray[1];
+            }
         }
 
         public static byte[] Encrypt(byte[] iv, byte[] key, byte[] encryptData)

@@ -31,5 +31,15 @@ namespace RENMETO.Util.Tests
             }
             Assert.Matches(new Regex("^[0-9A-F]+$"), iv + key);
         }
+
+        [Fact]
+        public void RandomNumbersAreOddHalfTheTime()
+        {
+            // A product of two random bytes would be odd only a quarter of the time.
+            int odd = 0;
+            for (int i = 0; i < 1000; i++)
+                odd += KcSymmetricHelper.GenerateRandomNumber() & 1;
+            Assert.InRange(odd, 400, 600);
+        }
     }
 }
