@@ -175,7 +175,7 @@ namespace RENMETO.Util.License
             if (!File.Exists(licenseFilePath))
                 throw new ArgumentException("License file does not exists.", "path");
 
-            KcAsymmetricKey singKey = null;
+            KcAsymmetricKey signKey = null;
             KcAsymmetricKey decryptKey = null;
 
             try
@@ -183,9 +183,9 @@ namespace RENMETO.Util.License
                 using (var fs = File.OpenRead(licenseFilePath))
                 {
                     var encryptedFile = Deserialize(fs);
-                    singKey = new KcAsymmetricKey(signaturePublicKey, false);
+                    signKey = new KcAsymmetricKey(signaturePublicKey, false);
 
-                    if (!encryptedFile.EncryptedData.Verify(encryptedFile.SignatureData, singKey))
+                    if (!encryptedFile.EncryptedData.Verify(encryptedFile.SignatureData, signKey))
                         throw new ApplicationException("License file signature data verify failed.");
 
                     decryptKey = new KcAsymmetricKey(decryptPrivateKey, true);
@@ -194,8 +194,8 @@ namespace RENMETO.Util.License
             }
             finally
             {
-                if (singKey != null)
-                    singKey.Dispose();
+                if (signKey != null)
+                    signKey.Dispose();
 
                 if (decryptKey != null)
                     decryptKey.Dispose();
