@@ -33,26 +33,26 @@ namespace RENMETO.Util
                     // Connect.
                     pipeClient.ReadMode = PipeTransmissionMode.Message;
 
-                    byte[] _buffer = Encoding.Unicode.GetBytes(strmsg);
+                    byte[] buffer = Encoding.Unicode.GetBytes(strmsg);
 
-                    pipeClient.Write(_buffer, 0, _buffer.Length);
+                    pipeClient.Write(buffer, 0, buffer.Length);
                     pipeClient.Flush();
 
                     // A reply longer than 2048 bytes is read on into a larger buffer.
-                    byte[] _readBuff = new byte[2048];
-                    int _readLength;
-                    while ((_readLength = pipeClient.Read(_readBuff, 0, 2048)) == 0 && pipeClient.IsConnected)
+                    byte[] readBuff = new byte[2048];
+                    int readLength;
+                    while ((readLength = pipeClient.Read(readBuff, 0, 2048)) == 0 && pipeClient.IsConnected)
                         Thread.Sleep(100);
-                    while (_readLength != 0 && !pipeClient.IsMessageComplete)
+                    while (readLength != 0 && !pipeClient.IsMessageComplete)
                     {
-                        Array.Resize(ref _readBuff, _readBuff.Length + 2048);
-                        _readLength += pipeClient.Read(_readBuff, _readLength, 2048);
+                        Array.Resize(ref readBuff, readBuff.Length + 2048);
+                        readLength += pipeClient.Read(readBuff, readLength, 2048);
                     }
-                    if (_readLength != 0)
+                    if (readLength != 0)
                     {
                         // The last 2 bytes (one UTF-16 unit) are dropped, e.g. 10 bytes read gives
                         // 4 characters.
-                        strReply = new string(Encoding.Unicode.GetChars(_readBuff), 0, (_readLength - 2) / 2);
+                        strReply = new string(Encoding.Unicode.GetChars(readBuff), 0, (readLength - 2) / 2);
                         result = true;
                     }
                 }
