@@ -72,9 +72,9 @@ namespace RENMETO.Util.MCE
 
                 string requestFile = Path.Combine(MCEPath, Guid.NewGuid().ToString());
                 requestFile = Path.ChangeExtension(requestFile, "request");
-                using (StreamWriter sw1 = new StreamWriter(requestFile))
+                using (StreamWriter writer = new StreamWriter(requestFile))
                 {
-                    sw1.Write(_commandPrefix + message);
+                    writer.Write(_commandPrefix + message);
                 }
 
                 File.SetAttributes(requestFile, FileAttributes.ReadOnly | FileAttributes.Archive);
@@ -84,9 +84,9 @@ namespace RENMETO.Util.MCE
                 {
                     if (File.Exists(responseFile))
                     {
-                        using (StreamReader sr1 = new StreamReader(responseFile))
+                        using (StreamReader reader = new StreamReader(responseFile))
                         {
-                            response = sr1.ReadLine();
+                            response = reader.ReadLine();
                         }
 
                         if ((File.GetAttributes(responseFile) & FileAttributes.ReadOnly) != 0)
