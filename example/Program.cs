@@ -10,7 +10,7 @@ using RENMETO.Util.Security;
 namespace Example
 {
     /// <summary>
-    /// Calls the library as a caller would: one verb a job.
+    /// Calls the library as a caller would: one verb for each thing it does.
     /// </summary>
     public static class Program
     {
